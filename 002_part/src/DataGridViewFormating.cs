@@ -42,10 +42,11 @@ public class DataGridViewFormating
             newCol.Name = columnName[n];
             newCol.HeaderText = columnHeader[n];
             // Zero width hides the column, which keeps a row's ArrayPointer in the grid without
-            // showing it.
+            // showing it; a width below MinimumWidth would throw, so it is not set.
             if (columnWidth[n] == 0)
                 newCol.Visible = false;
-            newCol.Width = columnWidth[n];
+            else
+                newCol.Width = columnWidth[n];
             width += columnWidth[n];
             // Only the exact value "r" makes a column read-only; an empty string leaves it
             // editable.

@@ -136,6 +136,8 @@ public class Reporter
 
        //Регитсрация обработчика для исправления для обрабатки произошедших событий
        dataGridViewTracks.CellEndEdit += new DataGridViewCellEventHandler(dataGridView_CellEndEdit);
+       dataGridViewTracks.KeyDown += new KeyEventHandler(dataGridView_KeyDown);
+       dataGridViewTracks.KeyUp += new KeyEventHandler(dataGridView_KeyUp);
     }
 
    /// <summary>
