@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 
 // What the tests do in place of a user: answer message boxes, press keys in a control, write WAV files.
@@ -9,7 +11,7 @@ public class MessageBoxes : IDisposable
 {
     public List<string> Captions = new List<string>();
     private Queue<DialogResult> answers;
-    private Timer timer = new Timer();
+    private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
 
     public MessageBoxes(params DialogResult[] answers)
     {
@@ -38,6 +40,20 @@ public class MessageBoxes : IDisposable
 
 public static class Ui
 {
+    // Runs the window's message loop, and so its timers, until done() or the time is out.
+    public static bool Until(Func<bool> done, int seconds = 20)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        while (!done())
+        {
+            if (watch.Elapsed.TotalSeconds > seconds)
+                return false;
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        return true;
+    }
+
     public static void Press(Control control, Keys key)
     {
         foreach (string name in new[] { "OnKeyDown", "OnKeyUp" })
