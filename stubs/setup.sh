@@ -1,7 +1,7 @@
-# Sourced by test.sh and start.sh: installs what this machine lacks (Debian's mono-complete, xvfb,
+# Sourced by test.sh and start.sh: installs what this machine lacks (Debian's mono-complete, xvfb, xauth,
 # socat, gcc), then builds the serial shim (stubs/ptyshim.c) into stubs/bin/libptyshim.so.
 missing=""
-for tool in mono:mono-complete xvfb-run:xvfb socat:socat gcc:gcc; do
+for tool in mono:mono-complete xvfb-run:xvfb xauth:xauth socat:socat gcc:gcc; do
     command -v "${tool%%:*}" >/dev/null || missing="$missing ${tool#*:}"
 done
 if [ -n "$missing" ]; then
