@@ -29,7 +29,7 @@ public class MainForm : Form
     public MainForm()
     {
         Text = "Загрузка треков";
-        Width = 720;
+        Width = 820;
         Height = 480;
 
         FlowLayoutPanel panel = new FlowLayoutPanel();
