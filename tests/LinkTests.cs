@@ -1,9 +1,16 @@
+using System;
 using System.Windows.Forms;
 using Xunit;
 
-[Collection("pty")]
-public class LinkTests
+public class LinkTests : IDisposable
 {
+    private PtyPair cable = new PtyPair();
+
+    public void Dispose()
+    {
+        cable.Dispose();
+    }
+
     private static MainForm NewForm(params string[] wavs)
     {
         MainForm form = new MainForm();

@@ -9,7 +9,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // The cable for the tests: socat makes two linked pseudo-terminals, COM7 for the program and
-// device7 for the peer, in the working folder (the serial shim must be in LD_PRELOAD).
+// device7 for the peer, in the working folder (the serial shim must be in LD_PRELOAD). Each test
+// gets a new one, so no bytes left from another test are waiting in it.
 public class PtyPair : IDisposable
 {
     public const string Port = "COM7";
@@ -18,6 +19,8 @@ public class PtyPair : IDisposable
 
     public PtyPair()
     {
+        File.Delete(Port);
+        File.Delete(DevicePort);
         socat = Process.Start(new ProcessStartInfo("socat",
             "pty,raw,echo=0,link=" + Port + " pty,raw,echo=0,link=" + DevicePort) { UseShellExecute = false });
         for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(DevicePort)); ++i)
@@ -31,8 +34,6 @@ public class PtyPair : IDisposable
     }
 }
 
-[CollectionDefinition("pty")]
-public class PtyCollection : ICollectionFixture<PtyPair> { }
 
 // The device stand-in on the other end of the cable, at the given address; keeps what it prints.
 public class Device : IDisposable

@@ -1,12 +1,19 @@
+using System;
 using System.IO.Ports;
 using System.Text;
 using System.Threading;
 using Serial;
 using Xunit;
 
-[Collection("pty")]
-public class SerialGateTests
+public class SerialGateTests : IDisposable
 {
+    private PtyPair cable = new PtyPair();
+
+    public void Dispose()
+    {
+        cable.Dispose();
+    }
+
     private static byte[] ReadAtLeast(SerialPort peer, int count)
     {
         byte[] buff = new byte[count];
