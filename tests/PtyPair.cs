@@ -34,7 +34,6 @@ public class PtyPair : IDisposable
     }
 }
 
-
 // The device stand-in on the other end of the cable, at the given address; keeps what it prints.
 public class Device : IDisposable
 {

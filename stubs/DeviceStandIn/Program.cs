@@ -31,11 +31,11 @@ class DeviceStandIn
                 continue;
             port.ReadByte();
             int code = port.ReadByte();
-            byte[] args2 = Read(code == 3 ? 4 + PageTotal : code == 1 ? 0 : 2);
+            byte[] arguments = Read(code == 3 ? 4 + PageTotal : code == 1 ? 0 : 2);
             if (to != address)
                 continue;
 
-            int first = args2.Length >= 2 ? args2[0] << 8 | args2[1] : 0;
+            int first = arguments.Length >= 2 ? Number(arguments, 0) : 0;
             if (code == 1)
             {
                 Console.WriteLine("info");
@@ -48,10 +48,10 @@ class DeviceStandIn
                 Console.WriteLine("erase block " + first);
                 Answer(address, code);
             }
-            else if (code == 3 && first < Blocks && (args2[2] << 8 | args2[3]) < BlockPages)
+            else if (code == 3 && first < Blocks && Number(arguments, 2) < BlockPages)
             {
-                int page = args2[2] << 8 | args2[3];
-                Array.Copy(args2, 4, nand[first * BlockPages + page], 0, PageTotal);
+                int page = Number(arguments, 2);
+                Array.Copy(arguments, 4, nand[first * BlockPages + page], 0, PageTotal);
                 Console.WriteLine("write block " + first + " page " + page);
                 Answer(address, code);
             }
