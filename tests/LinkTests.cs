@@ -123,6 +123,27 @@ public class LinkTests : IDisposable
     }
 
     [Fact]
+    public void QueuedCommandComesBackWholeAndOneTooLongIsRefused()
+    {
+        using (MainForm form = NewForm())
+        {
+            byte[] cmd = new byte[2127];
+            for (int i = 0; i < cmd.Length; ++i)
+                cmd[i] = (byte)(i + 1);
+            form.reporter.AddCmd(cmd);
+            byte[] sent = form.reporter.GetCmd();
+            Assert.Equal(2128, sent.Length);
+            Assert.Equal(2126 & 0xFF, sent[1]);          // the length byte holds the low 8 bits
+            Assert.Equal(cmd[2126], sent[2127]);
+
+            form.reporter.ResetPreviewCmd();
+            form.reporter.AddCmd(new byte[2128]);
+            form.reporter.SaveToPreviewCmd(new byte[2128]);
+            Assert.Single(form.reporter.GetCmd());
+        }
+    }
+
+    [Fact]
     public void PlayWantsOneLoadedTrack()
     {
         using (MainForm form = NewForm(Ui.Wav("bell", 1, 8000, 8, 1000)))

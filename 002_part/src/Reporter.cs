@@ -30,6 +30,7 @@ public class Reporter
    /// </summary>
    private static int maxDataLeng = maxCmdLenght - 2;    //Максимальная размер полезных данных
    private byte[,] externCmd;                    //Массив хранения внешних команд
+   private int[] externCmdLenght;                //Полные длины команд: в байте длины только младшие 8 бит
    private byte[] previewCmd;                    //Массив хранения один раз посланной команды
    /// <summary>
    /// P_ExternCmd is the write index and P_LastExternCmd the read index; equal values mean the ring
@@ -99,6 +100,7 @@ public class Reporter
         strobMode = false;
         //Интерфейс и массив комманд
         externCmd = new byte[maxCmdNum, maxCmdLenght];
+        externCmdLenght = new int[maxCmdNum];
         previewCmd = new byte[maxCmdLenght];
         P_ExternCmd = 0;
         P_LastExternCmd = 0;
@@ -975,16 +977,17 @@ public class Reporter
     }
 
     /// <summary>
-    /// Stores the command as address, length and data. The length is cast to a byte, so data longer
-    /// than 255 bytes is stored with a wrong length byte.
+    /// Stores the command as address, length and data. The length byte holds only the low 8 bits,
+    /// so the full length is kept in externCmdLenght for GetCmd.
     /// </summary>
     public void AddCmd(byte[] cmd)                 //Добавление команды для дальнейшей отправки
     {
         int tmpCmdLenght = cmd.Length - 1;
-        if (cmd.Length > maxCmdLenght || tmpCmdLenght<0)
+        if (cmd.Length >= maxCmdLenght || tmpCmdLenght<0)
             return;
         externCmd[P_ExternCmd, 0] = cmd[0];
         externCmd[P_ExternCmd, 1] = (byte)tmpCmdLenght;
+        externCmdLenght[P_ExternCmd] = tmpCmdLenght;
         for (int i = 0; i < maxCmdLenght && i < tmpCmdLenght; ++i)
             externCmd[P_ExternCmd, i + 2] = cmd[i + 1];
 
@@ -999,7 +1002,7 @@ public class Reporter
     public void SaveToPreviewCmd(byte[] cmd)     //Переписать кроме адреса прибора
     {
         int tmpCmdLenght = cmd.Length - 1;
-        if (cmd.Length > maxCmdLenght || tmpCmdLenght < 0)
+        if (cmd.Length >= maxCmdLenght || tmpCmdLenght < 0)
             return;
         previewCmd[0] = cmd[0];
         previewCmd[1] = (byte)tmpCmdLenght;
@@ -1026,7 +1029,7 @@ public class Reporter
         byte[] returnByte = new byte[1];
         if (P_ExternCmd == P_LastExternCmd)            //Буфер команд пуст - тогда посылаем ничем
             return returnByte;
-        int tmpcmdLenght = externCmd[P_LastExternCmd, 1];
+        int tmpcmdLenght = externCmdLenght[P_LastExternCmd];
         if (tmpcmdLenght > maxDataLeng)                //Если длина данный превышает крайнд опустимую длину, то не посылаем
         {
             IncPointer(ref P_LastExternCmd, maxCmdNum);
