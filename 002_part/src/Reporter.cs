@@ -789,9 +789,9 @@ public class Reporter
                     else
                         ShowExeption(exc.Message);
                 }
-                audioReader.Close();
-                audioFile.Close();
             }
+            audioReader.Close();
+            audioFile.Close();
         }
         else
         {
