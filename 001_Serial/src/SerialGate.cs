@@ -70,6 +70,7 @@ namespace Serial
 
 			 // Tries COM1 through COM25 at 9600 baud and keeps only those that open; this closes
 			 // any port this object already had open.
+			 connectOpen = false;
 			 for(int i = 1; i <= allCOM.Length; i ++)
 			 {
 				 string thisCOM = "COM" + i.ToString();
