@@ -13,4 +13,4 @@ export LD_PRELOAD="$PTYSHIM"
 mono stubs/DeviceStandIn/bin/Debug/net48/DeviceStandIn.exe device7 1 &
 run=""
 [ -n "$DISPLAY" ] || run="xvfb-run -a"
-$run mono 002_part/bin/Debug/net48/SoundLoader.exe
+$run mono SoundLoader/bin/Debug/net48/SoundLoader.exe
