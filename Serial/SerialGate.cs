@@ -24,7 +24,7 @@ namespace Serial
 			{
 				fixed(char* pSerialPort = serialPort)
 				{
-					if(serialGate.Open(pSerialPort, baud))
+					if(serialCOM.Open(pSerialPort, baud))
 						connectOpen = true;
 
 					return connectOpen;
@@ -36,24 +36,22 @@ namespace Serial
 
 		public bool Close()
 		{
-			 bool ret = false ;
 			 connectOpen = false ;
 
-			 serialGate.Close();
-			 ret = true;
+			 serialCOM.Close();
 
-			 return ret;
+			 return true;
 		}
 
-		public bool IsExist(string seialCOM)
+		public bool IsExist(string portName)
 		{
 			bool ret = false ;
 
 			string[] names = SerialPort.GetPortNames();
 
-			foreach(string all in names)
+			foreach(string name in names)
 			{				
-				if(seialCOM == all)
+				if(portName == name)
 				{
 					ret = true;
 				}
@@ -81,10 +79,10 @@ namespace Serial
 				 {
 					 fixed(char* pSerialPort = serialPort)
 					 {
-						 if(serialGate.Open(pSerialPort, 9600))				 
+						 if(serialCOM.Open(pSerialPort, 9600))				 
 							 check = true;
 
-						 serialGate.Close();
+						 serialCOM.Close();
 					 }
 				 }
 
@@ -102,12 +100,7 @@ namespace Serial
 
 		public bool Send(byte [] buff)
 		{
-			bool ret = false;
-
-			if(Send(buff, buff.Length))
-				ret = true;
-
-			return ret;
+			return Send(buff, buff.Length);
 		}
 
 		public bool Send(byte[] buff, int numToSend)
@@ -131,7 +124,7 @@ namespace Serial
 			{
 				fixed(byte* pBuff = buff)
 				{
-					if(serialGate.Send(pBuff, numToSend) != 0)
+					if(serialCOM.Send(pBuff, numToSend) != 0)
 						connectOpen = true;
 					else
 					{
@@ -154,14 +147,9 @@ namespace Serial
 			}
 
 			// Text goes out in the system's default code page.
-			System.Text.Encoding enc = System.Text.Encoding.Default;
-			byte [] buffSend = enc.GetBytes(buff);
+			byte [] buffSend = System.Text.Encoding.Default.GetBytes(buff);
 
-			bool ret = false;
-			if(Send(buffSend, buffSend.Length))
-				ret = true;
-
-			return ret;
+			return Send(buffSend, buffSend.Length);
 		}
 
 		public int Recv(ref byte [] buff)
@@ -179,7 +167,7 @@ namespace Serial
 			{
 				fixed(byte* pBuff = buff)
 				{
-					ret = serialGate.Recv(pBuff, buff.Length);
+					ret = serialCOM.Recv(pBuff, buff.Length);
 
 					// A count larger than the buffer is reported as -1.
 					if(ret > buff.Length)
@@ -206,7 +194,7 @@ namespace Serial
 			{
 				fixed(byte* pBuff = bufRecv)
 				{
-					numRet = serialGate.Recv(pBuff, 4096);
+					numRet = serialCOM.Recv(pBuff, bufRecv.Length);
 					byte []ret = new byte[numRet];
 
 					for(int i = 0; i < numRet; i ++)
@@ -224,7 +212,7 @@ namespace Serial
 		}
 
 
-		SerialCOM serialGate = new SerialCOM();
+		SerialCOM serialCOM = new SerialCOM();
 		bool connectOpen = false;
 	}
 }
