@@ -35,7 +35,7 @@ public class DataGridViewFormating
                 newCol = new DataGridViewTextBoxColumn();
                 if (columnFormat[n] != "")
                 {
-                    (newCol as DataGridViewTextBoxColumn).DefaultCellStyle.Format = columnFormat[n];
+                    newCol.DefaultCellStyle.Format = columnFormat[n];
                 }
             }
 

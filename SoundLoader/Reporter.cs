@@ -611,7 +611,7 @@ public class Reporter
     {
         tracks.Add(tmpTrack);
         if (!ReporterMemoryIsOverflow())
-            ((Track) tracks[tracks.Count - 1]).ableToLoadToReporter = true;
+            tmpTrack.ableToLoadToReporter = true;
         AddRowForTrack(tracks.Count - 1);
     }
 
@@ -748,11 +748,11 @@ public class Reporter
                         // and right values are averaged, so the page holds mono data.
                         for (int k = 0; k < realSamplesToLoad >> 2; k++)
                         {
-                            int num = audioReader.ReadInt16();
-                            num += audioReader.ReadInt16();
-                            num = num >> 1;
-                            pageContent[k * 2] = (byte)(num & (0xFF));
-                            pageContent[k * 2 + 1] = (byte)(num >> 8);
+                            int sample = audioReader.ReadInt16();
+                            sample += audioReader.ReadInt16();
+                            sample = sample >> 1;
+                            pageContent[k * 2] = (byte)(sample & (0xFF));
+                            pageContent[k * 2 + 1] = (byte)(sample >> 8);
                         }
                     }
                     // For stereo, the byte count is halved to match the mono data actually
@@ -831,7 +831,7 @@ public class Reporter
                             int tmpReferenceNumber = 0;
                             try
                             {
-                                tmpReferenceNumber = (int)tmpTrack.referenceNumber;
+                                tmpReferenceNumber = tmpTrack.referenceNumber;
                             }
                             catch (Exception exc)
                             {
@@ -839,11 +839,9 @@ public class Reporter
                             }
                             pageContent[i_page++] = (byte)(tmpReferenceNumber >> 8);
                             pageContent[i_page++] = (byte)(tmpReferenceNumber);
-                            int tmpSampleRate = (int)tmpTrack.sampleRate;
-                            pageContent[i_page++] = (byte)(tmpSampleRate >> 8);
-                            pageContent[i_page++] = (byte)(tmpSampleRate);
-                            int tmpResolution = (int)tmpTrack.resolution;
-                            pageContent[i_page++] = (byte)(tmpResolution);
+                            pageContent[i_page++] = (byte)(tmpTrack.sampleRate >> 8);
+                            pageContent[i_page++] = (byte)(tmpTrack.sampleRate);
+                            pageContent[i_page++] = (byte)(tmpTrack.resolution);
                         }
                         string tmpString = tmpTrack.trackName;
                         if (tmpString == "" || tmpString == null)
@@ -927,13 +925,13 @@ public class Reporter
 
     public int GetNumLoadedTracks()         //Просто получить количество загруженных треков
     {
-        int tmpi = 0;
-        foreach (Object tmpObject in tracks)
+        int numLoadedTracks = 0;
+        foreach (Track tmpTrack in tracks)
         {
-            if (((Track)tmpObject).isLoaded)
-                ++tmpi;
+            if (tmpTrack.isLoaded)
+                ++numLoadedTracks;
         }
-        return tmpi;
+        return numLoadedTracks;
     }
 
     public void SetIsExist(bool val)        //Установка признака наличия связи с устройством
@@ -1016,13 +1014,13 @@ public class Reporter
     /// </summary>
     public byte[] GetCmd()                       //Получить последнюю команду
     {
-        bool tmpBool = false;
-        for (int i = 0; i < previewCmd.Length && !tmpBool; ++i)           //Если имеем хоть один ненулевой элемент, то используем именно его
+        bool previewCmdIsSet = false;
+        for (int i = 0; i < previewCmd.Length && !previewCmdIsSet; ++i)           //Если имеем хоть один ненулевой элемент, то используем именно его
         {
             if (previewCmd[i] != 0)
-                tmpBool = true;
+                previewCmdIsSet = true;
         }
-        if (tmpBool)
+        if (previewCmdIsSet)
             return previewCmd;
 
         // A single zero byte means there is no command to send.
